@@ -25,6 +25,24 @@ internal static class Gunpoint
     internal static void Reset() { Weapon = null; _aimed = null; }
 
     /// <summary>
+    /// Keeping the crosshair on an occupied police car for GunpointHoldSeconds holds it up.
+    /// </summary>
+    internal static void Tick()
+    {
+        var p = Player.Local;
+        // Unequipping destroys the weapon, so a destroyed one counts as none.
+        if (!GtaMod.Cfg.GunpointEject.Value || p == null || p.IsInVehicle || Weapon == null
+            || Cursor.lockState != CursorLockMode.Locked) { _aimed = null; return; }
+
+        var v = AimedVehicle();
+        if (!Carjack.CanHoldUp(v)) { _aimed = null; return; }
+        if (_aimed == null || _aimed.Pointer != v.Pointer) { _aimed = v; _aimStart = Time.time; return; }
+        if (Time.time - _aimStart < GtaMod.Cfg.GunpointHoldSeconds.Value) return;
+        Carjack.HoldUp(v, p);
+        _aimed = null;
+    }
+
+    /// <summary>
     /// The vehicle under your crosshair, if there is one: the nearest hit along
     /// a sphere cast from the camera that doesn't belong to a player.
     /// </summary>
