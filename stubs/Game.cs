@@ -125,7 +125,6 @@ namespace Il2CppScheduleOne.Vehicles
     {
         public Guid lotGUID = lotGUID;
         public int spotIndex = spotIndex;
-        public EParkingAlignment alignment = alignment;
     }
 }
 
@@ -287,14 +286,10 @@ namespace Il2CppScheduleOne.ItemFramework
     public class ItemDefinition
     {
         public string ID;
-        public ItemInstance GetDefaultInstance(int quantity) => new() { Definition = this, Quantity = quantity };
+        public ItemInstance GetDefaultInstance(int quantity) => new() { Definition = this };
     }
 
-    public class ItemInstance
-    {
-        public ItemDefinition Definition;
-        public int Quantity;
-    }
+    public class ItemInstance { public ItemDefinition Definition; }
 
     public class ItemSlot
     {
