@@ -69,7 +69,7 @@ namespace TorriNo
             // Keys are the native object pointer, so different managed wrappers of the same car
             // still match as one entry.
             IntPtr k = v.Pointer;
-            if (_direct.Contains(k)) return true; // one you're driving: the station shouldn't grab it
+            if (_directRide != null && _directRide.Pointer == k) return true; // one you're driving: the station shouldn't grab it
             float until;
             return _abandonedUntil.TryGetValue(k, out until) && Time.time < until;
         }
@@ -108,6 +108,7 @@ namespace TorriNo
             if (_directRide != null && !p.IsInVehicle && Time.time - _directRideSince > 1.5f)
             {
                 try { _directRide.IsPlayerOwned = false; } catch {}
+                _abandonedUntil[_directRide.Pointer] = Time.time + AbandonedProtectSeconds;
                 _directRide = null;
             }
 

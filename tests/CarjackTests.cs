@@ -150,6 +150,15 @@ public class CarjackTests : ModTest
         Assert.Equal((0, 1), (Cops(mine).Length, Cops(other).Length));
         Assert.True(mine != null);
         Assert.True(other == null);
+
+        // Got out and walked away: still safe for a while, then the station can take it back.
+        P.CurrentVehicle = null;
+        Loader.Run(2f);
+        Scene.Station.ReturnVehicle(mine);
+        Assert.Equal([other], Scene.Station.Returned);
+        Loader.Run(300f);
+        Scene.Station.ReturnVehicle(mine);
+        Assert.Equal([other, mine], Scene.Station.Returned);
     }
 
     [Fact]
