@@ -40,7 +40,7 @@ namespace UnityEngine
         public static readonly List<GameObject> All = new();
         internal readonly List<Component> Components = new();
         public Transform transform { get; }
-        public bool activeSelf { get; private set; } = true;
+        public bool activeSelf { get; } = true;
         public bool activeInHierarchy => this != null && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name = "GameObject")
@@ -49,8 +49,6 @@ namespace UnityEngine
             transform = AddComponent<Transform>();
             All.Add(this);
         }
-
-        public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component, new()
         {
@@ -145,7 +143,7 @@ namespace UnityEngine
 
     public static class Time { public static float time; }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
     public static class Cursor { public static CursorLockMode lockState; }
 
     public class Camera : Behaviour { public static Camera main; }
@@ -177,7 +175,7 @@ namespace UnityEngine
 
     public struct RaycastHit { public Collider collider; public float distance; }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public static class Physics
     {

@@ -130,7 +130,7 @@ namespace Il2CppScheduleOne.Vehicles
 
 namespace Il2CppScheduleOne.Map
 {
-    public enum EParkingAlignment { FrontToKerb, RearToKerb }
+    public enum EParkingAlignment { FrontToKerb }
 
     public class ParkingSpot : MonoBehaviour
     {
