@@ -16,7 +16,7 @@ internal class GtaConfig
     /// </summary>
     public InputKey StealKey { get; private set; } = InputKey.F;
     public readonly MelonPreferences_Entry<string> StealKeyName;
-    public readonly MelonLoader.MelonPreferences_Category Category;
+    public readonly MelonPreferences_Category Category;
 
     public InputKey SirenKey { get; private set; } = InputKey.G;
     public readonly MelonPreferences_Entry<string> SirenKeyName;
@@ -38,7 +38,7 @@ internal class GtaConfig
     public readonly MelonPreferences_Entry<float> NoticeSeconds;
     public readonly MelonPreferences_Entry<bool> WantedOnSteal;
     // Lethal = "dead or alive" (ArrestOrKill).
-    public Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel PursuitLevel { get; private set; } = Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.Lethal;
+    public PlayerCrimeData.EPursuitLevel PursuitLevel { get; private set; } = PlayerCrimeData.EPursuitLevel.Lethal;
     public readonly MelonPreferences_Entry<string> PursuitLevelName;
     public readonly MelonPreferences_Entry<int> DispatchOfficers;
     public readonly MelonPreferences_Entry<float> SpeedMultiplier;
@@ -92,7 +92,7 @@ internal class GtaConfig
         SirenKey = ParseKey(SirenKeyName, InputKey.G);
         // Matched case-insensitively after trimming, so " lethal " gives Lethal. None is rejected.
         // A null or unknown name fails TryParse and keeps the Lethal default.
-        if (System.Enum.TryParse<Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel>(PursuitLevelName.Value?.Trim(), ignoreCase: true, out var lvl) && lvl != PlayerCrimeData.EPursuitLevel.None)
+        if (System.Enum.TryParse<PlayerCrimeData.EPursuitLevel>(PursuitLevelName.Value?.Trim(), ignoreCase: true, out var lvl) && lvl != PlayerCrimeData.EPursuitLevel.None)
         {
             PursuitLevel = lvl;
         }

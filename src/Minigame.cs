@@ -29,7 +29,7 @@ internal static class Minigame
     /// </summary>
     private class Session
     {
-        public Il2CppScheduleOne.Vehicles.LandVehicle Vehicle;
+        public LandVehicle Vehicle;
         public NPC Cop;
         public Player Player;
         public System.Action OnSuccess;
@@ -52,7 +52,7 @@ internal static class Minigame
     // ---- start ----
 
     /// false if the minigame couldn't be set up -- steal it normally then
-    internal static bool Start(global::Il2CppScheduleOne.Vehicles.LandVehicle v, NPC cop, Player p, System.Action onSuccess)
+    internal static bool Start(LandVehicle v, NPC cop, Player p, System.Action onSuccess)
     {
         var screen = Screen;
         // Only one session at a time. The screen must exist and be closed, and the cop needs an
