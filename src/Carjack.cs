@@ -70,8 +70,7 @@ namespace TorriNo
             // still match as one entry.
             IntPtr k = v.Pointer;
             if (_directRide != null && _directRide.Pointer == k) return true; // one you're driving: the station shouldn't grab it
-            float until;
-            return _abandonedUntil.TryGetValue(k, out until) && Time.time < until;
+            return _abandonedUntil.TryGetValue(k, out float until) && Time.time < until;
         }
 
         // NPCs may only get into police cars that aren't protected.
